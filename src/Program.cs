@@ -159,7 +159,7 @@ namespace EssentialHousingCommunity
 		/// <returns>Request URL</returns>
 		public static string CreateServerUrl(string key, string userId, string hash)
 		{
-			return string.Format(ServerUrl, WebUtility.HtmlEncode(key ?? ""), WebUtility.HtmlEncode(Version), WebUtility.HtmlEncode(userId ?? ""), WebUtility.HtmlEncode(hash ?? ""));
+			return string.Format(ServerUrl, Uri.EscapeDataString(key ?? ""), Uri.EscapeDataString(Version), Uri.EscapeDataString(userId ?? ""), Uri.EscapeDataString(hash ?? ""));
 		}
 
         /// <summary>
@@ -424,12 +424,12 @@ namespace EssentialHousingCommunity
 
             if (null == svDir) throw new Exception("Failed to identify SavedVariables directory.");
 
-            AppFileName = string.Format(@"{0}\{1}", appDir, "EssentialHousingCommunity.exe");
-            AppUpdateFileName = string.Format(@"{0}\{1}", appDir, "EssentialHousingCommunityUpdate.exe");
-            AddonDataTempFileName = string.Format( @"{0}\{1}", appDir, "CommunityData.tmp");
-            AddonDataFileName = string.Format( @"{0}\{1}", appDir, "CommunityData.lua");
-            PublicRecordsFileName = string.Format( @"{0}\{1}", appDir, "PublicRecords.txt" );
-            SavedVarsFileName = string.Format( @"{0}\{1}", svDir, "EssentialHousingCommunity.lua");
+            AppFileName = Path.Combine(appDir, "EssentialHousingCommunity.exe");
+            AppUpdateFileName = Path.Combine(appDir, "EssentialHousingCommunityUpdate.exe");
+            AddonDataTempFileName = Path.Combine(appDir, "CommunityData.tmp");
+            AddonDataFileName = Path.Combine(appDir, "CommunityData.lua");
+            PublicRecordsFileName = Path.Combine(appDir, "PublicRecords.txt");
+            SavedVarsFileName = Path.Combine(svDir, "EssentialHousingCommunity.lua");
 
             Initialized = true;
             return true;
