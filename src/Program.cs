@@ -74,7 +74,7 @@ namespace EssentialHousingCommunity
         /// <summary>
         /// Set the end-point to communicate with the server at.
         /// </summary>
-		private static readonly String ServerUrl = @"https://records-server.example/api/values/{0}?ver={1}&user={2}&reqh={3}";
+		private static readonly String ServerUrl = Properties.Settings.Default.ServerUrl;
         // {0} = Key, {1} = Addon Version, {2} = User Id, {3} = Request Hash
 
 		/// <summary>

@@ -16,5 +16,16 @@ namespace EssentialHousingCommunity.Properties
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://records-server.example/api/values/{0}?ver={1}&user={2}&reqh={3}")]
+        public string ServerUrl
+        {
+            get
+            {
+                return ((string)(this["ServerUrl"]));
+            }
+        }
     }
 }
