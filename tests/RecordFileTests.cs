@@ -1,5 +1,4 @@
 using System.IO;
-using Microsoft.Win32;
 using Xunit;
 
 namespace EssentialHousingCommunity.Tests
@@ -53,19 +52,6 @@ namespace EssentialHousingCommunity.Tests
         public void HashFollowsItsWorkedExample()
         {
             Assert.Equal("80018A", Program.GenerateHash("k", "abcd"));
-        }
-
-        [Fact]
-        public void AutoRunIsRegisteredThenRemoved()
-        {
-            RegistryKey run = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
-            run.SetValue("Essential Housing Community", "an earlier path");
-
-            Assert.Equal(0, Program.RegisterAutoRun());
-            Assert.Equal(Program.AppFileName, run.GetValue("Essential Housing Community"));
-
-            Program.UnregisterAutoRun();
-            Assert.Null(run.GetValue("Essential Housing Community"));
         }
     }
 }

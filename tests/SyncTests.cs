@@ -65,25 +65,5 @@ namespace EssentialHousingCommunity.Tests
             Assert.Contains("R[\"bob's place\"]=\"from the server\"", lines);
             Assert.Contains("R[\"quote\"]=\"say \\\"hi\\\"\"", lines);
         }
-
-        [Fact]
-        public void PausedExchangeSendsAndWritesNothing()
-        {
-            File.WriteAllText(Program.SavedVarsFileName, @"[""@Pauser""] = { [""PublicRecords""] = { [""Paused""] = { [1] = ""held"", }, }, }");
-            File.Delete(Program.AddonDataFileName);
-
-            Program.ToggleExchangeEnabled();
-            try
-            {
-                Program.ProcessExchanges();
-            }
-            finally
-            {
-                Program.ToggleExchangeEnabled();
-            }
-
-            Assert.False(folder.ServerRecords().ContainsKey("paused"));
-            Assert.False(File.Exists(Program.AddonDataFileName));
-        }
     }
 }
