@@ -20,7 +20,6 @@ namespace EssentialHousingCommunity.Tests
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Root = Path.Combine(Path.GetTempPath(), "ehc-" + Path.GetRandomFileName());
-        public readonly string AppDir;
         public readonly string ServerUrl;
         private readonly Process server;
 
@@ -35,15 +34,15 @@ namespace EssentialHousingCommunity.Tests
             ServerUrl = string.Format("http://127.0.0.1:{0}/", port);
             Properties.Settings.Default["ServerUrl"] = ServerUrl + "api/values/{0}?ver={1}&user={2}&reqh={3}";
 
-            AppDir = Path.Combine(Root, "AddOns", "EssentialHousingCommunity");
-            Directory.CreateDirectory(AppDir);
+            string appDir = Path.Combine(Root, "AddOns", "EssentialHousingCommunity");
+            Directory.CreateDirectory(appDir);
             Directory.CreateDirectory(Path.Combine(Root, "SavedVariables"));
 
-            Program.AppFileName = Path.Combine(AppDir, "EssentialHousingCommunity.exe");
-            Program.AppUpdateFileName = Path.Combine(AppDir, "EssentialHousingCommunityUpdate.exe");
-            Program.AddonDataTempFileName = Path.Combine(AppDir, "CommunityData.tmp");
-            Program.AddonDataFileName = Path.Combine(AppDir, "CommunityData.lua");
-            Program.PublicRecordsFileName = Path.Combine(AppDir, "PublicRecords.txt");
+            Program.AppFileName = Path.Combine(appDir, "EssentialHousingCommunity.exe");
+            Program.AppUpdateFileName = Path.Combine(appDir, "EssentialHousingCommunityUpdate.exe");
+            Program.AddonDataTempFileName = Path.Combine(appDir, "CommunityData.tmp");
+            Program.AddonDataFileName = Path.Combine(appDir, "CommunityData.lua");
+            Program.PublicRecordsFileName = Path.Combine(appDir, "PublicRecords.txt");
             Program.SavedVarsFileName = Path.Combine(Root, "SavedVariables", "EssentialHousingCommunity.lua");
             SetProgramField("Initialized", true);
         }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace EssentialHousingCommunity.Tests
@@ -34,8 +35,7 @@ namespace EssentialHousingCommunity.Tests
                 "local R = EHT.Community.GetRecords()",
                 "R[\"alpha\"]=\"first\"",
                 "R[\"quote\"]=\"say \\\"hi\\\" and \\\"bye\\\"\"",
-            }, new[] { lines[2], lines[3], lines[4] });
-            Assert.Equal(5, lines.Length);
+            }, lines.Skip(2));
             Assert.False(File.Exists(Program.AddonDataTempFileName));
         }
 
