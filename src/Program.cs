@@ -628,7 +628,7 @@ namespace EssentialHousingCommunity
             {
 				LogException("Essential Housing Community cannot determine if another instance is already running.\nPlease check any Antivirus / Firewall / Security software that may be blocking the Essential Housing Community app.\n\nException: IsDuplicateInstance():\nFailed to determine if process is a duplicate instance:\n{0}", e.Message);
                 LogException("Exiting to prevent additional duplicate instances.");
-                trayForm.PrepareToExit();
+                if (trayForm != null) trayForm.PrepareToExit();
                 Application.Exit();
             }
         }
@@ -807,28 +807,30 @@ namespace EssentialHousingCommunity
 
                 // The cache is written to a staging file first, and the live file is replaced only
                 // after it is complete, so the addon does not read a half-written cache.
-                Stream outputStream = File.Create(AddonDataTempFileName);
-                StreamWriter stringWriter = new StreamWriter(outputStream);
-                // The server timestamp from the last download takes priority over the one read
-                // from the cache.
-                if (0 != UpdatedServerTimestamp)
+                using (Stream outputStream = File.Create(AddonDataTempFileName))
+                using (StreamWriter stringWriter = new StreamWriter(outputStream))
                 {
-                    ServerTimestamp = UpdatedServerTimestamp;
+                    // The server timestamp from the last download takes priority over the one read
+                    // from the cache.
+                    if (0 != UpdatedServerTimestamp)
+                    {
+                        ServerTimestamp = UpdatedServerTimestamp;
+                    }
+                    stringWriter.WriteLine("{0}{1}", ServerTimeStampPrefix, ServerTimestamp);
+                    // The local timestamp is always the time of this write, not the value read from
+                    // the cache.
+                    stringWriter.WriteLine("{0}{1}", LocalTimeStampPrefix, GetTimeStamp());
+                    stringWriter.WriteLine("local R = EHT.Community.GetRecords()");
+                    foreach (string key in LocalRecords.Keys)
+                    {
+                        // Keys outside RecordKeyRegex are never written. LocalRecordRegex accepts any
+                        // whitespace in a key, but this pattern allows only the space character.
+                        if (null == key || !RecordKeyRegex.IsMatch(key)) continue;
+                        stringWriter.WriteLine("R[\"{0}\"]=\"{1}\"", key, EscapeLuaStringContent(LocalRecords[key]));
+                   }
+                    stringWriter.Close();
+                    outputStream.Close();
                 }
-                stringWriter.WriteLine("{0}{1}", ServerTimeStampPrefix, ServerTimestamp);
-                // The local timestamp is always the time of this write, not the value read from
-                // the cache.
-                stringWriter.WriteLine("{0}{1}", LocalTimeStampPrefix, GetTimeStamp());
-                stringWriter.WriteLine("local R = EHT.Community.GetRecords()");
-                foreach (string key in LocalRecords.Keys)
-                {
-                    // Keys outside RecordKeyRegex are never written. LocalRecordRegex accepts any
-                    // whitespace in a key, but this pattern allows only the space character.
-                    if (null == key || !RecordKeyRegex.IsMatch(key)) continue;
-                    stringWriter.WriteLine("R[\"{0}\"]=\"{1}\"", key, EscapeLuaStringContent(LocalRecords[key]));
-               }
-                stringWriter.Close();
-                outputStream.Close();
 
                 if (File.Exists(AddonDataFileName))
                 {
@@ -1053,8 +1055,9 @@ namespace EssentialHousingCommunity
                     HttpResponseMessage response = Server.PutAsync(uri, content).Result;
                     if (EnableLogging) LogInfo("Response:\n{0}", response.StatusCode.ToString());
 
-                    // PutAsync does not throw on an error status code, so any HTTP response marks
-                    // the record as sent. Only transport failures retry.
+                    // PutAsync does not throw on an error status code, so an error status is
+                    // turned into an exception and retried like a transport failure.
+                    response.EnsureSuccessStatusCode();
                     UpdateRecordState(key, value);
                     fail = false;
                 }

@@ -1,5 +1,8 @@
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EssentialHousingCommunity.Tests
@@ -64,6 +67,29 @@ namespace EssentialHousingCommunity.Tests
             Assert.InRange(long.Parse(lines[0].Substring("EHT.Community.ServerTimeStamp = ".Length)), before, Program.GetTimeStamp());
             Assert.Contains("R[\"bob's place\"]=\"from the server\"", lines);
             Assert.Contains("R[\"quote\"]=\"say \\\"hi\\\"\"", lines);
+        }
+
+        [Fact]
+        public void OutboundSendsARecordAgainWhenTheServerAnswersAnError()
+        {
+            AddonFolder.SetProgramField("Server", new HttpClient(new ErrorOnce { InnerHandler = new HttpClientHandler() }));
+            Program.PutRecord("@First", "Refused Once", "sent again");
+            Assert.Equal("sent again", folder.ServerRecords()["refused once"]);
+        }
+
+        /// <summary>
+        /// Answers the first request with 500 and hands the rest on to the server.
+        /// </summary>
+        private class ErrorOnce : DelegatingHandler
+        {
+            private bool answered;
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                if (answered) return base.SendAsync(request, cancellationToken);
+                answered = true;
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.InternalServerError));
+            }
         }
     }
 }
