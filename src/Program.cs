@@ -13,8 +13,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-using LuaContent = System.Net.Http.StringContent;
-
 namespace EssentialHousingCommunity
 {
 	/// <summary>
@@ -1051,7 +1049,7 @@ namespace EssentialHousingCommunity
 					if (EnableLogging) LogInfo("Issuing server request:\n{0}", uri);
                     // The body is the raw record text labelled as JSON, and the hash in the URL is
                     // computed over that same text.
-                    HttpContent content = new LuaContent(value, Encoding.UTF8, "application/json");
+                    HttpContent content = new StringContent(value, Encoding.UTF8, "application/json");
                     HttpResponseMessage response = Server.PutAsync(uri, content).Result;
                     if (EnableLogging) LogInfo("Response:\n{0}", response.StatusCode.ToString());
 
