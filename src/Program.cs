@@ -858,7 +858,7 @@ namespace EssentialHousingCommunity
             string[] recordsCache = null;
             int attempts = 0;
             bool fail = true;
-            Exception record = null;
+            Exception lastException = null;
             while (fail && attempts < MaxRetries)
             {
                 try
@@ -868,7 +868,7 @@ namespace EssentialHousingCommunity
                 }
                 catch (Exception e)
                 {
-                    record = e;
+                    lastException = e;
                     fail = true;
                     recordsCache = null;
                 }
@@ -885,7 +885,7 @@ namespace EssentialHousingCommunity
 			if (fail || null == recordsCache)
 			{
                 string msg = "Essential Housing Community failed to read the PublicRecords.txt file.\nPlease check any Antivirus / Firewall / Security software that may be blocking the Essential Housing Community app.";
-                if (null != record) msg += string.Format("\n\nException: HasRecordChanged():\nFailed to load record state.\n{0}", record);
+                if (null != lastException) msg += string.Format("\n\nException: HasRecordChanged():\nFailed to load record state.\n{0}", lastException);
                 LogException(msg);
                 return true;
             }
@@ -941,7 +941,7 @@ namespace EssentialHousingCommunity
 
                 int attempts = 0;
                 bool fail = true;
-                Exception record = null;
+                Exception lastException = null;
                 while (fail && attempts < MaxRetries)
                 {
                     try
@@ -953,14 +953,14 @@ namespace EssentialHousingCommunity
                     {
                         attempts++;
                         fail = true;
-                        record = e;
+                        lastException = e;
                         Thread.Sleep(500);
                     }
                 }
                 if (fail || null == records)
                 {
                     string msg = "Essential Housing Community open the PublicRecords.txt file for reading.\nPlease check any Antivirus / Firewall / Security software that may be blocking the Essential Housing Community app.";
-                    if (null != record) msg += string.Format("\n\nException: UpdateRecordState():\nFailed to open PublicRecords.txt.\n{0}", record);
+                    if (null != lastException) msg += string.Format("\n\nException: UpdateRecordState():\nFailed to open PublicRecords.txt.\n{0}", lastException);
                     LogException(msg);
                     return;
                 }
@@ -995,7 +995,7 @@ namespace EssentialHousingCommunity
             {
                 int attempts = 0;
                 bool fail = true;
-                Exception record = null;
+                Exception lastException = null;
                 while (fail && attempts < MaxRetries)
                 {
                     try
@@ -1007,14 +1007,14 @@ namespace EssentialHousingCommunity
                     {
                         attempts++;
                         fail = true;
-                        record = e;
+                        lastException = e;
                         Thread.Sleep(500);
                     }
                 }
                 if (fail)
                 {
                     string msg = "Essential Housing Community open the PublicRecords.txt file for writing.\nPlease check any Antivirus / Firewall / Security software that may be blocking the Essential Housing Community app.";
-                    if (null != record) msg += string.Format("\n\nException: UpdateRecordState():\nFailed to open PublicRecords.txt.\n{0}", record);
+                    if (null != lastException) msg += string.Format("\n\nException: UpdateRecordState():\nFailed to open PublicRecords.txt.\n{0}", lastException);
                     LogException(msg);
                 }
             }
@@ -1036,7 +1036,7 @@ namespace EssentialHousingCommunity
             
             int attempts = 0;
             bool fail = true;
-            Exception record = null;
+            Exception lastException = null;
             // Up to 100 attempts with 5 s waits, so this call can block for more than 8 minutes
             // per record.
             while (fail && attempts < MaxRetries)
@@ -1063,14 +1063,14 @@ namespace EssentialHousingCommunity
 				{
                     attempts++;
                     fail = true;
-                    record = e;
+                    lastException = e;
                     Thread.Sleep(5000);
                 }
             }
             if (fail)
             {
                 string msg = "Essential Housing Community could not connect to the Community server.\nPlease check any Antivirus / Firewall / Security software that may be blocking the Essential Housing Community app.";
-                if (null != record) msg += string.Format("\n\nException: PutRecord():\nFailed to connect to server.\n{0}", record);
+                if (null != lastException) msg += string.Format("\n\nException: PutRecord():\nFailed to connect to server.\n{0}", lastException);
                 LogException(msg);
             }
         }
@@ -1120,7 +1120,7 @@ namespace EssentialHousingCommunity
                 string text = null;
                 int attempt = 0;
                 bool fail = true;
-                Exception record = null;
+                Exception lastException = null;
                 while (fail && attempt < MaxRetries)
                 {
                     try
@@ -1130,7 +1130,7 @@ namespace EssentialHousingCommunity
                     }
                     catch (Exception e)
                     {
-                        record = e;
+                        lastException = e;
                         fail = true;
                         text = null;
                     }
@@ -1144,7 +1144,7 @@ namespace EssentialHousingCommunity
                 if (fail || null == text)
                 {
                     string msg = "Essential Housing Community failed to read the local cache file.\nPlease check any Antivirus / Firewall / Security software that may be blocking the Essential Housing Community app.";
-                    if (null != record) msg += string.Format( "\n\nException: GetPublicRecords():\nFailed to load local cache.\n{0}", record);
+                    if (null != lastException) msg += string.Format( "\n\nException: GetPublicRecords():\nFailed to load local cache.\n{0}", lastException);
                     LogException(msg);
                     return false;
                 }
