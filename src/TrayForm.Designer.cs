@@ -116,7 +116,7 @@ namespace EssentialHousingCommunity
             this.exitApplicationToolStripMenuItem.Name = "exitApplicationToolStripMenuItem";
             this.exitApplicationToolStripMenuItem.Size = new System.Drawing.Size(115, 22);
             this.exitApplicationToolStripMenuItem.Text = "Exit";
-            this.exitApplicationToolStripMenuItem.Click += new System.EventHandler(this.exitApplicationToolStripMenuItem2_Click);
+            this.exitApplicationToolStripMenuItem.Click += new System.EventHandler(this.exitApplicationToolStripMenuItem_Click);
             // 
             // toolStripMenuItem1
             // 

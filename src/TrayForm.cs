@@ -90,7 +90,7 @@ namespace EssentialHousingCommunity
             RefreshSuspendDataExchangeMenuItem(showBalloonTip: true);
         }
 
-        private void exitApplicationToolStripMenuItem2_Click(object sender, EventArgs e)
+        private void exitApplicationToolStripMenuItem_Click(object sender, EventArgs e)
         {
             if (DialogResult.OK == MessageBox.Show(
                 "Are you sure that you want to exit this application?\n\n" +
