@@ -1088,7 +1088,7 @@ namespace EssentialHousingCommunity
                 if (null == values[i]) continue;
                 // Null slots are skipped, so gaps in the indexes simply close up. For example,
                 // fragments at 0 and 2 become their concatenation.
-                val += values[i].ToString();
+                val += values[i];
             }
 
             if (!PublicRecords.ContainsKey(userId)) PublicRecords.Add(userId, new Dictionary<string, string>());
@@ -1446,10 +1446,10 @@ namespace EssentialHousingCommunity
             hash = (long)Math.Floor(range / Math.Sqrt(key.Length * value.Length));
 
             // Append request character maps
-            for (int request = 0; request < value.Length; request++)
+            for (int i = 0; i < value.Length; i++)
             {
                 // Apply value to hash
-                hash += (int)value[request];
+                hash += value[i];
             }
 
             // Scale hash between 0 and range
